@@ -68,7 +68,7 @@ namespace System.DirectoryServices.AccountManagement
 
         internal int MaxPasswordAge => Load().MaxPasswordAge;
 
-        internal DirectoryFile Load()
+        private DirectoryFile Load()
         {
             return JsonSerializer.Deserialize<DirectoryFile>(File.ReadAllText(_path));
         }
