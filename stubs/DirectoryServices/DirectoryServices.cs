@@ -62,11 +62,13 @@ namespace System.DirectoryServices.AccountManagement
         {
             _path = name;
             _container = container;
-            if (!Load().Accounts.Any(a => a.SamAccountName == userName && a.Password == password))
+            var directory = Load();
+            if (!directory.Accounts.Any(a => a.SamAccountName == userName && a.Password == password))
                 throw new AuthenticationException("The user name or password is incorrect.");
+            MaxPasswordAge = directory.MaxPasswordAge;
         }
 
-        internal int MaxPasswordAge => Load().MaxPasswordAge;
+        internal int MaxPasswordAge { get; }
 
         private DirectoryFile Load()
         {
