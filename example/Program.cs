@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Misadex.ActiveDirectory.PasswordManager;
 
 namespace Misadex.ActiveDirectory.PasswordManager.Example
 {
     public static class Program
     {
-        // args[0]: a directory file such as a copy of stubs/directory.json; binds with its admin account.
         public static void Main(string[] args)
         {
             var settings = new AdInfo(args[0], "admin", "Adm1nPass");

@@ -31,7 +31,7 @@ namespace Misadex.ActiveDirectory.PasswordManager
                                 settings.Password);
                 var qbeUser = new UserPrincipal(pr);
                 if (onlyEnabled) qbeUser.Enabled = true;
-                var srch = new PrincipalSearcher(qbeUser);
+                using var srch = new PrincipalSearcher(qbeUser);
 
                 // With a filter set, users without a display name are kept; only names containing
                 // the text are dropped.
@@ -68,16 +68,20 @@ namespace Misadex.ActiveDirectory.PasswordManager
         {
             if (user.PasswordNeverExpires)
                 return null;
-            // Both ages are read as seconds from the underlying entry; a missing property makes
-            // First throw.
+            // maxPwdAge, on the domain above the user, counts negative 100 ns; a password that must
+            // change at next logon has no set time.
+            var domain = (DirectoryEntry)user.GetUnderlyingObject();
+            while (domain.SchemaClassName != "domainDNS") domain = domain.Parent;
+            dynamic maxPwdAge =
+                domain.Properties.Cast<PropertyValueCollection>().First(
+                    p => p.PropertyName == "maxPwdAge").Value;
             int maxPasswordAge =
                 (int)
-                ((DirectoryEntry)user.GetUnderlyingObject()).Properties.Cast<PropertyValueCollection>().First(
-                    p => p.PropertyName == "MaxPasswordAge").Value;
+                (-((long)maxPwdAge.HighPart << 32 | (uint)maxPwdAge.LowPart) / TimeSpan.TicksPerSecond);
             int passwordAge =
+                user.LastPasswordSet == null ? maxPasswordAge :
                 (int)
-                ((DirectoryEntry)user.GetUnderlyingObject()).Properties.Cast<PropertyValueCollection>().First(
-                    p => p.PropertyName == "PasswordAge").Value;
+                (DateTime.UtcNow - user.LastPasswordSet.Value).TotalSeconds;
             // Negative when the password is already past its maximum age; for example, 3600 minus
             // 5400 gives minus 30 minutes.
             return TimeSpan.FromSeconds(maxPasswordAge) - TimeSpan.FromSeconds(passwordAge);

@@ -9,7 +9,6 @@ namespace Misadex.ActiveDirectory.PasswordManager.Tests
 {
     public class PasswordManagerTests : IDisposable
     {
-        // Length 9: a capital consonant, then vowel and consonant alternating, then 9 / 2 = 4 digits.
         private const string Shape = "^[BCDFGHJKLMNPQRSTVWXZ]([aeiouy][bcdfghjklmnpqrstvwxz]){2}[0-9]{4}$";
         private static readonly List<string> BothOus = new List<string> { "OU=Sales,DC=example,DC=com", "OU=Support,DC=example,DC=com" };
         private static readonly TimeSpan MaxPasswordAge = TimeSpan.FromDays(90);

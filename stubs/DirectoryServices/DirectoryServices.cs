@@ -1,6 +1,5 @@
-// Stand-in for Active Directory and the Windows-only System.DirectoryServices API, which cannot run
-// here: only the members that src/ calls. The domain handed to PrincipalContext is the path of a JSON
-// directory file (see stubs/directory.json); Save writes an account back into that file.
+// Stand-in for Active Directory and the Windows-only System.DirectoryServices API, with the members
+// src/ calls. The domain is the path of a JSON directory file; Save writes back to it.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,6 +10,8 @@ namespace System.DirectoryServices
 {
     public class DirectoryEntry
     {
+        public string SchemaClassName { get; set; }
+        public DirectoryEntry Parent { get; set; }
         public List<PropertyValueCollection> Properties { get; } = new List<PropertyValueCollection>();
     }
 
@@ -18,6 +19,13 @@ namespace System.DirectoryServices
     {
         public string PropertyName { get; set; }
         public object Value { get; set; }
+    }
+
+    // The COM large integer that the directory gives for a 64-bit value.
+    public class LargeInteger
+    {
+        public int HighPart { get; set; }
+        public int LowPart { get; set; }
     }
 }
 
@@ -44,12 +52,12 @@ namespace System.DirectoryServices.AccountManagement
         public string DisplayName { get; set; }
         public bool Enabled { get; set; }
         public bool PasswordNeverExpires { get; set; }
-        public DateTime PasswordLastSet { get; set; }
+        public DateTime? PasswordLastSet { get; set; }
     }
 
     internal class DirectoryFile
     {
-        public int MaxPasswordAge { get; set; }
+        public long MaxPasswordAge { get; set; }
         public List<Account> Accounts { get; set; }
     }
 
@@ -68,7 +76,7 @@ namespace System.DirectoryServices.AccountManagement
             MaxPasswordAge = directory.MaxPasswordAge;
         }
 
-        internal int MaxPasswordAge { get; }
+        internal long MaxPasswordAge { get; }
 
         private DirectoryFile Load()
         {
@@ -107,6 +115,7 @@ namespace System.DirectoryServices.AccountManagement
         public bool? Enabled { get; set; }
         public string DisplayName => _account.DisplayName;
         public bool PasswordNeverExpires => _account.PasswordNeverExpires;
+        public DateTime? LastPasswordSet => _account.PasswordLastSet;
 
         internal PrincipalContext Context { get; }
 
@@ -118,7 +127,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public void ExpirePasswordNow()
         {
-            _account.PasswordLastSet = DateTime.UtcNow.AddSeconds(-Context.MaxPasswordAge);
+            _account.PasswordLastSet = null;
         }
 
         public void Save()
@@ -129,14 +138,13 @@ namespace System.DirectoryServices.AccountManagement
 
         public object GetUnderlyingObject()
         {
-            var entry = new DirectoryEntry();
-            entry.Properties.Add(new PropertyValueCollection { PropertyName = "MaxPasswordAge", Value = Context.MaxPasswordAge });
-            entry.Properties.Add(new PropertyValueCollection { PropertyName = "PasswordAge", Value = (int)(DateTime.UtcNow - _account.PasswordLastSet).TotalSeconds });
-            return entry;
+            var domain = new DirectoryEntry { SchemaClassName = "domainDNS" };
+            domain.Properties.Add(new PropertyValueCollection { PropertyName = "maxPwdAge", Value = new LargeInteger { HighPart = (int)(Context.MaxPasswordAge >> 32), LowPart = (int)Context.MaxPasswordAge } });
+            return new DirectoryEntry { SchemaClassName = "user", Parent = domain };
         }
     }
 
-    public class PrincipalSearcher
+    public class PrincipalSearcher : IDisposable
     {
         private readonly UserPrincipal _queryFilter;
 
@@ -152,6 +160,10 @@ namespace System.DirectoryServices.AccountManagement
                 .Where(a => _queryFilter.Enabled == null || a.Enabled == _queryFilter.Enabled)
                 .Select(a => new UserPrincipal(context, a))
                 .ToList();
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
