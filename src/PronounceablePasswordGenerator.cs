@@ -33,7 +33,7 @@ namespace Misadex.ActiveDirectory.PasswordManager
         {
             StringBuilder sb = new StringBuilder();
             bool useLetters = true;
-            bool doConstant = true;
+            bool doConsonant = true;
             bool firstLetter = true;
             // The last length/2 characters are digits; for length 7, counter is 3, giving four
             // letters then three digits.
@@ -45,14 +45,14 @@ namespace Misadex.ActiveDirectory.PasswordManager
                 {
                     // Letters alternate consonant and vowel, starting with a consonant, so the
                     // result can be spoken.
-                    char x = doConstant ? "bcdfghjklmnpqrstvwxz"[NextIndex("bcdfghjklmnpqrstvwxz".Length)] : "aeiouy"[NextIndex("aeiouy".Length)];
+                    char x = doConsonant ? "bcdfghjklmnpqrstvwxz"[NextIndex("bcdfghjklmnpqrstvwxz".Length)] : "aeiouy"[NextIndex("aeiouy".Length)];
                     if (firstLetter)
                     {
                         x = x.ToString().ToUpper()[0];
                         firstLetter = false;
                     }
                     sb.Append(x);
-                    doConstant = !doConstant;
+                    doConsonant = !doConsonant;
                 }
                 else
                 {
