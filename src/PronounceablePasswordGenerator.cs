@@ -70,8 +70,7 @@ namespace Misadex.ActiveDirectory.PasswordManager
         {
             for (int i = 0; i < quantity; i++)
             {
-                var password = GenerateSingle(length);
-                yield return password;
+                yield return GenerateSingle(length);
             }
         }
 
